@@ -8,7 +8,7 @@ namespace MiriTra
         [Fact]
         public void LoadsDefinitionsAndBuildsAFrame()
         {
-            Config.Load("Supply.xml");
+            Config.Load(System.IO.Path.Combine(Rig.Dir, "Supply.xml"));
             Assert.True(Config.initialized);
             byte[] buf = new byte[128];
             int len = Comms.BuildCommand(Config.commands["SetKV"], new[] { "2048" }, buf, Config.serialFormat);
