@@ -902,6 +902,7 @@ namespace MiriTra
             if (commState == CommState.CommSimulation)
             {
                 simFaultCode = (byte)FltCode.NoFaults;
+                return CommResult.CmdGood;
             }
             else
             {
@@ -971,6 +972,7 @@ namespace MiriTra
             {
                 simFaultCode = (byte)FltCode.NoFaults;
                 simHVOn = hvOn;
+                lastResult = CommResult.CmdGood;
             }
             else
             {

@@ -106,7 +106,7 @@ namespace MiriTra
                 Assert.Equal(CommState.CommSimulation, supply.GetCommState());
                 supply.SetKV(20);
                 supply.SetMA(5);
-                supply.SetHV(true);
+                Assert.Equal(CommResult.CmdGood, supply.SetHV(true));
                 for (int i = 0; i < 15; i++) { Application.DoEvents(); Thread.Sleep(100); }
                 Assert.Equal(20, supply.GetKV(), 0);
                 Assert.Equal(5, supply.GetMA(), 0);
@@ -117,6 +117,8 @@ namespace MiriTra
                 for (int i = 0; i < 15; i++) { Application.DoEvents(); Thread.Sleep(100); }
                 Assert.Equal((byte)FltCode.OverVoltage, supply.GetFaults());
                 Assert.Equal("0", supply.GetStatus()["hvStatus"]);
+                Assert.Equal(CommResult.CmdGood, supply.ResetFaults());
+                Assert.Equal((byte)FltCode.NoFaults, supply.GetFaults());
                 supply.Disconnect();
             }
             finally { Config.isSimulation = false; }
