@@ -1556,73 +1556,73 @@ namespace MiriTra
 						case "kvSetpointScaling":
 							if(this.num_kvSetpointScaling.Enabled == true)
 							{
-								// Packs 12.3 to "123" and writes one line joining param.paramLen
+								// Packs 12.3 to "123" and writes one line joining param.paramName
 								// and that value with "=".
 								buf = ($"{(ushort)(num_kvSetpointScaling.Value * 10):D}");
-								output.WriteLine(param.paramLen + "=" + buf);
+								output.WriteLine(param.paramName + "=" + buf);
 							}
 							break;
 						case "maSetpointScaling":
 							if(this.num_maSetpointScaling.Enabled == true)
 							{
 								buf = ($"{(ushort)(num_maSetpointScaling.Value * 1000):D}");
-								data.Add(param.paramName, buf);
+								output.WriteLine(param.paramName + "=" + buf);
 							}
 							break;
 						case "filCurrSetpointScaling":
 							if(this.num_filamentCurrentSetpointScaling.Enabled == true)
 							{
 								buf = ($"{(ushort)(num_filamentCurrentSetpointScaling.Value * 10):D}");
-								data.Add(param.paramName, buf);
+								output.WriteLine(param.paramName + "=" + buf);
 							}
 							break;
 						case "tmIntScaling":
 							if(this.num_intTempScaling.Enabled == true)
 							{
 								buf = ($"{(ushort)(num_intTempScaling.Value * 10):D}");
-								data.Add(param.paramName, buf);
+								output.WriteLine(param.paramName + "=" + buf);
 							}
 							break;
 						case "tmExtScaling":
 							if(this.num_extTempScaling.Enabled == true)
 							{
 								buf = ($"{(ushort)(num_extTempScaling.Value * 10):D}");
-								data.Add(param.paramName, buf);
+								output.WriteLine(param.paramName + "=" + buf);
 							};
 							break;
 						case "kvReadbackScaling":
 							if(this.num_kvReadbackScaling.Enabled == true)
 							{
 								buf = ($"{(ushort)(num_kvReadbackScaling.Value * 10):D}");
-								data.Add(param.paramName, buf);
+								output.WriteLine(param.paramName + "=" + buf);
 							}
 							break;
 						case "kvAuxReadbackScaling":
 							if(this.num_kvAuxReadbackScaling.Enabled == true)
 							{
 								buf = ($"{(ushort)(num_kvAuxReadbackScaling.Value * 10):D}");
-								data.Add(param.paramName, buf);
+								output.WriteLine(param.paramName + "=" + buf);
 							}
 							break;
 						case "maReadbackScaling":
 							if(this.num_maReadbackScaling.Enabled == true)
 							{
 								buf = ($"{(ushort)(num_maReadbackScaling.Value * 1000):D}");
-								data.Add(param.paramName, buf);
+								output.WriteLine(param.paramName + "=" + buf);
 							}
 							break;
 						case "filCurrReadbackScaling":
 							if(this.num_filamentCurrentReadbackScaling.Enabled == true)
 							{
 								buf = ($"{(ushort)(num_filamentCurrentReadbackScaling.Value * 10):D}");
-								data.Add(param.paramName, buf);
+								output.WriteLine(param.paramName + "=" + buf);
 							}
 							break;
 						case "filVoltReadbackScaling":
 							if(this.num_filamentVoltageReadbackScaling.Enabled == true)
 							{
 								buf = ($"{(ushort)(num_filamentVoltageReadbackScaling.Value * 10):D}");
-								data.Add(param.paramName, buf);
+								output.WriteLine(param.paramName + "=" + buf);
 							};
 							break;
 
