@@ -19,7 +19,7 @@ namespace SupplySim
 {
     public class Supply
     {
-        const byte STX = 2, ETX = 3;
+        public const byte STX = 2, ETX = 3;
         readonly Dictionary<string, string> state = new Dictionary<string, string>
         {
             ["firmwareRev"] = "1.02", ["kvFullScale"] = "50", ["maFullScale"] = "20",
@@ -38,66 +38,22 @@ namespace SupplySim
         public static void Main(string[] args)
         {
             Config.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Supply.xml"));
-            Supply supply = new Supply();
             if (args[0] == "tcp")
-                supply.ServeTcp(int.Parse(args[1]));
+                new Supply().ServeTcp(int.Parse(args[1]));
             else
-                supply.ServeSerial(args[1]);
+                new Supply().ServeSerial(args[1]);
         }
 
-        public void ServeTcp(int port)
-        {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
-            Console.WriteLine("Supply stand-in on 127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port);
-            while (true)
-            {
-                TcpClient client = listener.AcceptTcpClient();
-                new Thread(() => { using (client) Serve(client.GetStream(), client.GetStream()); }) { IsBackground = true }.Start();
-            }
-        }
+        public void ServeTcp(int port) { Link.Tcp(port, "Supply", (i, o) => Link.Frames(i, o, Answer)); }
 
-        public void ServeSerial(string path)
-        {
-            Console.WriteLine("Supply stand-in on " + path);
-            // One stream each way: a read-write FileStream would write its unread read-ahead back out.
-            using (FileStream input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1))
-            using (FileStream output = new FileStream(path, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1))
-                Serve(input, output);
-        }
+        public void ServeSerial(string path) { Link.Serial(path, "Supply", (i, o) => Link.Frames(i, o, Answer)); }
 
-        void Serve(Stream input, Stream output)
-        {
-            List<byte> frame = new List<byte>();
-            int b;
-            try
-            {
-                while ((b = input.ReadByte()) >= 0)
-                {
-                    if (b == STX)
-                        frame.Clear();
-                    frame.Add((byte)b);
-                    if (b == ETX && frame[0] == STX)
-                    {
-                        byte[] answer = Answer(frame.ToArray());
-                        if (answer != null)
-                        {
-                            output.Write(answer, 0, answer.Length);
-                            output.Flush();
-                        }
-                        frame.Clear();
-                    }
-                }
-            }
-            catch (IOException) { }
-        }
-
-        static byte Checksum(IEnumerable<byte> body)
+        public static byte Checksum(IEnumerable<byte> body)
         {
             return (byte)(((256 - body.Sum(x => x)) & 0x7F) | 0x40);
         }
 
-        static byte[] Frame(string body)
+        public static byte[] Frame(string body)
         {
             byte[] text = Encoding.ASCII.GetBytes(body);
             return new[] { STX }.Concat(text).Concat(new[] { Checksum(text), ETX }).ToArray();
