@@ -107,6 +107,7 @@ namespace MiriTra
         {
             List<Config.CmdParts> format = (List<Config.CmdParts>)_format;
             List<Config.CmdParts>.Enumerator rpos = format.GetEnumerator();
+            rpos.MoveNext();
             Config.CmdParts lastPos = rpos.Current;
             string lastArg = "";
             byte[] buf;
@@ -120,8 +121,8 @@ namespace MiriTra
             Command cmdrecv = null;
             CommResult result = CommResult.CmdGood;
             bool fAdvanceFmt = false;
-            char[] startChars = Config.respStartString.ToCharArray();
-            char[] stopChars = Config.respStopString.ToCharArray();
+            char[] startChars = (Config.respStartString ?? "").ToCharArray();
+            char[] stopChars = (Config.respStopString ?? "").ToCharArray();
 
             while (dataReady.WaitOne())
             {
@@ -185,6 +186,8 @@ namespace MiriTra
                                 }
                                 if (cmdrecv == null)
                                     result = CommResult.CmdErr;
+                                argAccum = "";
+                                ReceivedData.Clear();
                                 fAdvanceFmt = rpos.MoveNext();
                             }
                             break;
@@ -216,12 +219,7 @@ namespace MiriTra
                                             ReceivedData.Add(cmdrecv.responses[nHits++], argAccum);
                                             argAccum = "";
                                             if (buf[i] == Config.stop)
-                                            {
-                                                i--; // back up to stop so separator check can succeed
-                                                     // skip the extra stop check.
-                                                     // there aren't any separators.
-                                                i--;
-                                            }
+                                                i--; // back up so the next state sees the stop
                                         }
                                         else
                                         {
@@ -235,6 +233,7 @@ namespace MiriTra
                                 }
                                 else
                                 {
+                                    i--; // the next state sees the byte that ended the arguments
                                     fAdvanceFmt = rpos.MoveNext();
                                 }
                             }
@@ -260,7 +259,7 @@ namespace MiriTra
                             {
                                 if (buf[i] != stopChars[nHits++])
                                     result = CommResult.CmdErr;
-                                else if (nHits == startChars.Length)
+                                else if (nHits == stopChars.Length)
                                     fAdvanceFmt = rpos.MoveNext();
                             }
                             break;
@@ -280,6 +279,9 @@ namespace MiriTra
                     if (result == CommResult.CmdErr)
                     {
                         rpos = format.GetEnumerator();
+                        rpos.MoveNext();
+                        result = CommResult.CmdGood;
+                        nIndex = 0;
                         nHits = 0;
                         argAccum = "";
                         lastArg = "";
@@ -290,6 +292,8 @@ namespace MiriTra
                     {
                         HandleResponse(cmdrecv);
                         rpos = format.GetEnumerator();
+                        rpos.MoveNext();
+                        nIndex = 0;
                         lastPos = rpos.Current;
                     }
                     else if (lastPos != rpos.Current)
@@ -333,6 +337,9 @@ namespace MiriTra
                         lastResult = CommResult.CmdGood;
                         commState = CommState.CommSerial;
                         port.DataReceived += new SerialDataReceivedEventHandler(SerialReceiveHandler);
+                        if (asyncMode)
+                            new Thread(SerialReceiveThread) { IsBackground = true }.Start(
+                                Config.serialResponse.Count == 0 ? Config.serialFormat : Config.serialResponse);
                     }
                 }
                 else
@@ -1759,7 +1766,7 @@ namespace MiriTra
                             }
                             else
                             {
-                                return CommResult.CmdErr;
+                                return CommResult.CmdGood;
                             }
                         }
                         else // for synchronous mode wait for one response
