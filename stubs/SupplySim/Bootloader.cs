@@ -25,7 +25,7 @@ namespace SupplySim
 
         public void ServeSerial(string path) { Link.Serial(path, "Bootloader", (i, o) => Link.Frames(i, o, Answer)); }
 
-        static byte[] Reply(string body)
+        internal static byte[] Reply(string body)
         {
             return new[] { Supply.STX }.Concat(Encoding.ASCII.GetBytes(body)).Concat(new[] { Supply.ETX }).ToArray();
         }
@@ -145,7 +145,7 @@ namespace SupplySim
                 Opened = f[1][0];
                 body = "97,$,";
             }
-            return new[] { Supply.STX }.Concat(Encoding.ASCII.GetBytes(body)).Concat(new[] { Supply.ETX }).ToArray();
+            return Bootloader.Reply(body);
         }
     }
 }
