@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Starts the example against the supply stand-in: ./start.sh tcp|serial|sim [factory | power | eula FILE]
 set -euo pipefail
+[ "${2:-}" != eula ] || set -- "$1" eula "$(realpath -m -- "${3:-}")"
 cd "$(dirname "$0")"
 dotnet build example/Example.csproj -nologo -v q >/dev/null
 dotnet build stubs/SupplySim/SupplySim.csproj -nologo -v q >/dev/null
@@ -10,7 +11,7 @@ sim="$PWD/stubs/SupplySim/bin/Debug/net48/SupplySim.exe"
 [ -n "${DISPLAY:-}" ] || run=(xvfb-run -a "${run[@]}")
 export MONO_IOMAP=all
 work=$(mktemp -d); cd "$work"
-trap 'kill $(jobs -p) 2>/dev/null; rm -rf "$work"' EXIT
+trap 'kill $(jobs -p) 2>/dev/null || true; rm -rf "$work"' EXIT
 mode=$1; shift
 case "$mode" in
   tcp)
