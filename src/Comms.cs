@@ -2175,7 +2175,8 @@ namespace MiriTra
             if (!connection.ToLower().StartsWith("com"))
             {
                 bUseTcp = true;
-                sock.Connect(connection, baudPort);
+                try { sock.Connect(connection, baudPort); }
+                catch (SocketException e) { Console.Error.WriteLine("\t-- {0}", e.Message); }
                 if (!sock.Connected)
                 {
                     Console.Error.WriteLine("Failed to connect to: {0}", connection);
@@ -2203,7 +2204,7 @@ namespace MiriTra
                 }
                 catch (Exception e)
                 {
-                    Console.Error.WriteLine("Failed to open {0} with: ", e.Message);
+                    Console.Error.WriteLine("Failed to open {0} with: {1}", connection, e.Message);
                     uploadState = FirmwareUploadStates.UploadFailed;
                     err = FirmwareErrorCodes.PortOpenFail;
                     if (fn_Status != null)
@@ -2389,7 +2390,8 @@ namespace MiriTra
             if (!connection.ToLower().StartsWith("com"))
             {
                 bUseTcp = true;
-                sock.Connect(connection, baudPort);
+                try { sock.Connect(connection, baudPort); }
+                catch (SocketException e) { Console.Error.WriteLine("\t-- {0}", e.Message); }
                 if (!sock.Connected)
                 {
                     Console.Error.WriteLine("Failed to connect to: {0}", connection);
@@ -2417,7 +2419,7 @@ namespace MiriTra
                 }
                 catch (Exception e)
                 {
-                    Console.Error.WriteLine("Failed to open {0} with: ", e.Message);
+                    Console.Error.WriteLine("Failed to open {0} with: {1}", connection, e.Message);
                     uploadState = FirmwareUploadStates.UploadFailed;
                     err = FirmwareErrorCodes.PortOpenFail;
                     if (fn_Status != null)
@@ -2582,7 +2584,7 @@ namespace MiriTra
                 {
                     sLine = fileReader.ReadLine();
                     nSLen = sLine.Length;
-                    if (nSLen >= 19)
+                    if (nSLen >= 44)
                     {
                         rData = sLine;
                         rData = rData.Remove(0, 10);

@@ -87,14 +87,15 @@ namespace MiriTra
         [Fact]
         public void AlteraUploadsOverSerialSkippingBlankLinesAndOverTcp()
         {
-            string file = RecordFile(Record('2', 0x1000, Data(1)), Record('2', 0x1010, Data(0, 0xFF)), Record('2', 0x1020, Data(2)), "S804000000FB");
+            string file = RecordFile(Record('2', 0x1000, Data(1)), Record('2', 0x1010, Data(0, 0xFF)), Record('2', 0x1020, Data(2)), Record('2', 0x1030, Data(3).Take(8).ToArray()), "S804000000FB");
             Bootloader serial = new Bootloader(true);
             Process socat = Serial(serial.ServeSerial);
             var reports = new List<FirmwareStatusReport>();
             Comms.AlteraUploadFirmware("com8", 115200, file, reports.Add);
             Completed(reports);
-            Assert.Equal(32, serial.Memory.Count);
+            Assert.Equal(40, serial.Memory.Count);
             Assert.False(serial.Memory.ContainsKey(0x1010));
+            Assert.Equal(0x37, serial.Memory[0x1037]);
             socat.Kill();
 
             Bootloader tcp = new Bootloader(false);
@@ -102,7 +103,7 @@ namespace MiriTra
             reports.Clear();
             Comms.AlteraUploadFirmwareTcp("127.0.0.1", port, file, reports.Add);
             Completed(reports);
-            Assert.Equal(48, tcp.Memory.Count);
+            Assert.Equal(56, tcp.Memory.Count);
         }
 
         [Fact]
@@ -180,6 +181,17 @@ namespace MiriTra
                 Assert.Equal(FirmwareErrorCodes.FileLoadError, reports.Last().ErrorCode);
                 reports.Clear();
                 upload("com_absent", file, reports.Add);
+                Assert.Equal(FirmwareUploadStates.UploadFailed, reports.Last().UploadState);
+                Assert.Equal(FirmwareErrorCodes.PortOpenFail, reports.Last().ErrorCode);
+            }
+
+            int closed = Rig.FreePort();
+            foreach (var upload in new Action<List<FirmwareStatusReport>>[] {
+                r => Comms.FreescaleK60UploadFirmware("127.0.0.1", closed, file, Descriptor(), r.Add),
+                r => Comms.FreescaleK60UploadFirmwareTcp("127.0.0.1", closed, file, Descriptor(), r.Add) })
+            {
+                var reports = new List<FirmwareStatusReport>();
+                upload(reports);
                 Assert.Equal(FirmwareUploadStates.UploadFailed, reports.Last().UploadState);
                 Assert.Equal(FirmwareErrorCodes.PortOpenFail, reports.Last().ErrorCode);
             }
