@@ -185,16 +185,13 @@ namespace MiriTra
                 Assert.Equal(FirmwareErrorCodes.PortOpenFail, reports.Last().ErrorCode);
             }
 
+            // Each K60 call reports once, and fails, when nothing listens on the TCP port.
             int closed = Rig.FreePort();
-            foreach (var upload in new Action<List<FirmwareStatusReport>>[] {
-                r => Comms.FreescaleK60UploadFirmware("127.0.0.1", closed, file, Descriptor(), r.Add),
-                r => Comms.FreescaleK60UploadFirmwareTcp("127.0.0.1", closed, file, Descriptor(), r.Add) })
-            {
-                var reports = new List<FirmwareStatusReport>();
-                upload(reports);
-                Assert.Equal(FirmwareUploadStates.UploadFailed, reports.Last().UploadState);
-                Assert.Equal(FirmwareErrorCodes.PortOpenFail, reports.Last().ErrorCode);
-            }
+            var unconnected = new List<FirmwareStatusReport>();
+            Comms.FreescaleK60UploadFirmware("127.0.0.1", closed, file, Descriptor(), unconnected.Add);
+            Comms.FreescaleK60UploadFirmwareTcp("127.0.0.1", closed, file, Descriptor(), unconnected.Add);
+            Assert.Equal(2, unconnected.Count);
+            Assert.All(unconnected, r => Assert.Equal((FirmwareUploadStates.UploadFailed, FirmwareErrorCodes.PortOpenFail), (r.UploadState, r.ErrorCode)));
 
             // A line whose record checksum is wrong is refused, and the upload stops there.
             Bootloader device = new Bootloader(false);
