@@ -32,7 +32,7 @@ namespace MiriTra
 
         public static double kvScaling, maScaling, kvRdbkScaling, maRdbkScaling, phScaling, fmScaling, tmScaling;
         public static double simMaxKV, simMaxmA, tmCritical;
-        public static string modelNumber;
+        public static string modelNumber, factoryPassword;
 
         /// <summary>
         /// Reads a command-definition file into the fields above and marks the data initialized.
@@ -57,6 +57,7 @@ namespace MiriTra
             includeEndCharInChecksum = Text(framing, "includeEndCharInChecksum") == "true";
             isSimulation = Text(root, "simulation") == "true";
             modelNumber = Text(root, "model");
+            factoryPassword = Text(root, "factoryPassword");
 
             serialFormat = Parts(root, "SerialFormat");
             ipFormat = Parts(root, "IPFormat");

@@ -222,7 +222,7 @@ namespace MiriTra
                 }
             }
 
-            return CommResult.CmdGood;
+            return PowerSupply.GetLastResult();
         }
 
         /// <summary>
@@ -240,7 +240,7 @@ namespace MiriTra
                 switch (p.paramName)
                 {
                     case "password":
-                        cfg += "4343,";
+                        cfg += Config.factoryPassword + ",";
                         break;
                         
                     case "kvSetpointScaling":

@@ -341,10 +341,10 @@ namespace MiriTra
 				// add nothing.
 				switch (param.paramName)
 				{
-					// The password argument comes from a constant in code, not from any control.
+					// The password argument comes from the definition file, not from any control.
 					case "password":
 						// package param value
-						buf = buf + "4343" + ",";
+						buf = buf + Config.factoryPassword + ",";
 						break;
 
 					// Scalings go out as integers: the control value times a factor, cast to
@@ -898,7 +898,7 @@ namespace MiriTra
 			this.num_lvps24VReadbackScaling.Enabled = false;
 			this.num_lvps24VReadbackScaling.Font = new Font("Microsoft Sans Serif", 14.25F, FontStyle.Bold);
 			this.num_lvps24VReadbackScaling.Location = new Point(190, 189);
-			this.num_lvps24VReadbackScaling.Maximum = new decimal(new int[] {1000,0,0,0});
+			this.num_lvps24VReadbackScaling.Maximum = new decimal(new int[] {65535,0,0,131072});
 			this.num_lvps24VReadbackScaling.Name = "num_lvps24VReadbackScaling";
 			this.num_lvps24VReadbackScaling.Size = new Size(120, 29);
 			this.num_lvps24VReadbackScaling.TabIndex = 18;
@@ -978,7 +978,7 @@ namespace MiriTra
 			this.num_maReadbackScaling.Enabled = false;
 			this.num_maReadbackScaling.Font = new Font("Microsoft Sans Serif", 14.25F, FontStyle.Bold);
 			this.num_maReadbackScaling.Location = new Point(518, 84);
-			this.num_maReadbackScaling.Maximum = new decimal(new int[] {1000,0,0,0});
+			this.num_maReadbackScaling.Maximum = new decimal(new int[] {65535,0,0,196608});
 			this.num_maReadbackScaling.Name = "num_maReadbackScaling";
 			this.num_maReadbackScaling.Size = new Size(120, 29);
 			this.num_maReadbackScaling.TabIndex = 10;
@@ -1058,7 +1058,7 @@ namespace MiriTra
 			this.num_maSetpointScaling.Enabled = false;
 			this.num_maSetpointScaling.Font = new Font("Microsoft Sans Serif", 14.25F, FontStyle.Bold);
 			this.num_maSetpointScaling.Location = new Point(190, 49);
-			this.num_maSetpointScaling.Maximum = new decimal(new int[] {1000,0,0,0});
+			this.num_maSetpointScaling.Maximum = new decimal(new int[] {65535,0,0,196608});
 			this.num_maSetpointScaling.Name = "num_maSetpointScaling";
 			this.num_maSetpointScaling.Size = new Size(120, 29);
 			this.num_maSetpointScaling.TabIndex = 2;
@@ -1113,7 +1113,7 @@ namespace MiriTra
 			this.num_filamentRampRate.Enabled = false;
 			this.num_filamentRampRate.Font = new Font("Microsoft Sans Serif", 14.25F, FontStyle.Bold);
 			this.num_filamentRampRate.Location = new Point(190, 84);
-			this.num_filamentRampRate.Maximum = new decimal(new int[] {1000,0,0,0});
+			this.num_filamentRampRate.Maximum = new decimal(new int[] {65535,0,0,196608});
 			this.num_filamentRampRate.Name = "num_filamentRampRate";
 			this.num_filamentRampRate.Size = new Size(120, 29);
 			this.num_filamentRampRate.TabIndex = 4;
@@ -1133,7 +1133,7 @@ namespace MiriTra
 			this.num_maRampRate.Enabled = false;
 			this.num_maRampRate.Font = new Font("Microsoft Sans Serif", 14.25F, FontStyle.Bold);
 			this.num_maRampRate.Location = new Point(190, 49);
-			this.num_maRampRate.Maximum = new decimal(new int[] {1000,0,0,0});
+			this.num_maRampRate.Maximum = new decimal(new int[] {65535,0,0,196608});
 			this.num_maRampRate.Name = "num_maRampRate";
 			this.num_maRampRate.Size = new Size(120, 29);
 			this.num_maRampRate.TabIndex = 2;
@@ -1153,7 +1153,7 @@ namespace MiriTra
 			this.num_kvRampRate.Enabled = false;
 			this.num_kvRampRate.Font = new Font("Microsoft Sans Serif", 14.25F, FontStyle.Bold);
 			this.num_kvRampRate.Location = new Point(190, 14);
-			this.num_kvRampRate.Maximum = new decimal(new int[] {1000,0,0,0});
+			this.num_kvRampRate.Maximum = new decimal(new int[] {65535,0,0,196608});
 			this.num_kvRampRate.Name = "num_kvRampRate";
 			this.num_kvRampRate.Size = new Size(120, 29);
 			this.num_kvRampRate.TabIndex = 0;
@@ -1490,9 +1490,9 @@ namespace MiriTra
 		private void frm_factoryConfig_Load(object sender, System.EventArgs e)
 		{
 			// Runs when the form is shown, after the constructor has already read the unit. A
-			// wrong or cancelled entry closes the form; the expected password is a constant in
-			// code.
-			if(PasswordBox.Prompt(1, "4343", "Please enter the password for Factory Configuration:", "") == false)
+			// wrong or cancelled entry closes the form; the expected password is the definition
+			// file's factoryPassword.
+			if(PasswordBox.Prompt(1, Config.factoryPassword, "Please enter the password for Factory Configuration:", "") == false)
 			{
 				Close();
 			}

@@ -44,6 +44,10 @@ namespace MiriTra
             Click(form, "btn_readFactoryConfiguration");
             Assert.Equal(51.2m, Num(form, "num_kvSetpointScaling").Value);
             Assert.Equal("X200", Dialogs.Find<TextBox>(form, "txt_xNumber").Text);
+            // A ramp rate typed beyond the unit's 16-bit field stops at the box's maximum and saves.
+            Num(form, "num_kvRampRate").Text = "100";
+            Click(form, "btn_saveFactoryConfiguration");
+            Assert.Contains(",2400,65535,", Dialogs.Find<TextBox>(form, "txt_commDebugTX").Text);
 
             CheckBox limit = Dialogs.Find<CheckBox>(form, "checkBox_powerLimitEnable");
             limit.Checked = false;
@@ -89,6 +93,12 @@ namespace MiriTra
 
             supply.SendCommand("SetFactoryConfig", "4343,500,200,50,10,10,500,500,200,50,50,2400,1000,1000,500,450,200,50,20,1,1500,HV50,X100,A");
             Click(form, "btn_readFactoryConfiguration");
+            Assert.Equal(150m, box.Value);
+            // The save sends the definition file's password: a unit that does not take it keeps its limit.
+            Config.factoryPassword = "1111";
+            box.Value = 99m;
+            Click(form, "btn_saveFactoryConfiguration");
+            Config.factoryPassword = "4343";
             Assert.Equal(150m, box.Value);
             form.Close();
 
