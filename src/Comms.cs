@@ -1366,7 +1366,7 @@ namespace MiriTra
                                 else
                                 {
                                     sEnd = "";
-                                    for (int k = nStep; (k < buf.Length) && k < Config.respStopString.Length; k++)
+                                    for (int k = nStep; (k < buf.Length) && k < nStep + Config.respStopString.Length; k++)
                                         sEnd += (char)buf[k];
                                     if (sEnd == Config.respStopString)
                                         break;
@@ -1451,18 +1451,20 @@ namespace MiriTra
                     try
                     {
                         socket.Send(raw, len, SocketFlags.None);
+                        lastResult = CommResult.CmdGood;
                     }
                     catch(SocketException se)
                     {
                         // for some reason we can't see this sometimes unless we catch it here
                         Logger.Write((int)LogEntryCategories.Error,"ERROR: Socket terminated on send with: " + se.Message);
+                        lastResult = CommResult.CmdErr;
                         this.Disconnect();
                     }
                     catch (ObjectDisposedException ode)
                     {
                         Logger.Write((int)LogEntryCategories.Error, "ERROR: Communications fault: " + ode.Message);
+                        lastResult = CommResult.CmdErr;
                     }
-                    lastResult = CommResult.CmdGood;
                     raw.CopyTo(lastSentBuf, 0);
                     OnPacketSent(ref raw, lastResult, commState);
                     break;
@@ -1598,8 +1600,9 @@ namespace MiriTra
                         while (nTries < timeout)
                         {
                             nRecv = 0;
-                            sRcvd = usbPort.ReadReport();
-                            nRecv = sRcvd.Length;
+                            string sChunk = usbPort.ReadReport();
+                            sRcvd += sChunk;
+                            nRecv = sChunk.Length;
                             if (nRecv > 0)
                             {
                                 nRecv1 += nRecv;
@@ -1625,10 +1628,10 @@ namespace MiriTra
                     if (nRecv1 > 0)
                     {
                         Array.Clear(lastRecvBuf, 0, 128);
-                        lastRecvBuf = Encoding.UTF8.GetBytes(sRcvd);
+                        Encoding.UTF8.GetBytes(sRcvd).CopyTo(raw, 0);
                         raw.CopyTo(lastRecvBuf, 0);
                         OnPacketRecv(ref raw, lastResult, commState);
-                        return 0;
+                        return nRecv1;
                     }
                     else
                     {
@@ -2011,6 +2014,7 @@ namespace MiriTra
             xsum += isum;
             xsum = ~xsum;
             xsum &= 0x0000FFFF;
+            srInFile.Close();
             return (ushort)xsum;
         }
 
@@ -2105,7 +2109,7 @@ namespace MiriTra
             nRecv = 0;
             while ((nReTries < 6000) && (!sendBuf.Contains(ETX)))
             {
-                nRecv += sock.Receive(sendBuf, 256, SocketFlags.None);
+                nRecv += sock.Receive(sendBuf, nRecv, 256 - nRecv, SocketFlags.None);
                 Thread.Sleep(5);
                 nReTries++;
             }
@@ -2157,6 +2161,7 @@ namespace MiriTra
                     S2MBuf[nLine++] = fileReader.ReadLine();
                 }
                 System.Array.Resize(ref S2MBuf, nLine);
+                fileReader.Close();
             }
             catch(Exception e)
             {
@@ -2373,6 +2378,7 @@ namespace MiriTra
                     S2MBuf[nLine++] = fileReader.ReadLine();
                 }
                 System.Array.Resize(ref S2MBuf, nLine);
+                fileReader.Close();
             }
             catch(Exception e)
             {
@@ -2505,7 +2511,7 @@ namespace MiriTra
                         sLine = "93" + sRecovery + addrString + "," + length.ToString() + ",";
                         if (bUseTcp)
                         {
-                            nRtn = HandleBootloaderCommand(sock, sLine);
+                            nRtn = HandleBootloaderCommand(sock, sLine, out recvString);
                         }
                         else
                         {
@@ -2601,6 +2607,7 @@ namespace MiriTra
                     
                 }
                 System.Array.Resize(ref S2MBuf, nLine);
+                fileReader.Close();
             }
             catch (Exception e)
             {
@@ -2684,7 +2691,7 @@ namespace MiriTra
                 {
                     if (serPort.BytesToRead > 0)
                     {
-                        nPerLine = serPort.Read(recvBuf, nPerLine, 128 - nPerLine);
+                        nPerLine += serPort.Read(recvBuf, nPerLine, 128 - nPerLine);
                     }
 
                     timeout.Stop();
@@ -2700,7 +2707,7 @@ namespace MiriTra
                         Console.Error.WriteLine("\nBootloader failed on line {0} of {1}!", nLine, S2MBuf.Length);
                         Console.Error.WriteLine("\n\tRestarting download!");
                         err = FirmwareErrorCodes.UploadInterrupted;
-                        nLine = 0;
+                        nLine = -1; // the loop's increment restarts at line 0
                         NsResend++;
                     }
                     else
@@ -2758,6 +2765,7 @@ namespace MiriTra
                     S2MBuf[nLine++] = fileReader.ReadLine();
                 }
                 System.Array.Resize(ref S2MBuf, nLine);
+                fileReader.Close();
             }
             catch (Exception e)
             {
@@ -2842,7 +2850,7 @@ namespace MiriTra
                 nPerLine = 0;
                 while (nTimeout < 6000 && (!recvBuf.Contains(ETX)))
                 {
-                    nPerLine = sock.Receive(recvBuf, nPerLine, 32 - nPerLine, SocketFlags.None);
+                    nPerLine += sock.Receive(recvBuf, nPerLine, 32 - nPerLine, SocketFlags.None);
                     nTimeout++;
                 }
                 Array.Clear(recvBuf, 0, nPerLine);
@@ -2854,7 +2862,7 @@ namespace MiriTra
                         Console.Error.WriteLine("\nBootloader failed on line {0} of {1}!", nLine, S2MBuf.Length);
                         Console.Error.WriteLine("\n\tRestarting download!");
                         err = FirmwareErrorCodes.UploadInterrupted;
-                        nLine = 0;
+                        nLine = -1; // the loop's increment restarts at line 0
                         nResend++;
                     }
                     else
@@ -2909,6 +2917,7 @@ namespace MiriTra
                     S2MBuf[nLine++] = fileReader.ReadLine();
                 }
                 System.Array.Resize(ref S2MBuf, nLine);
+                fileReader.Close();
             }
             catch (Exception e)
             {
@@ -2965,7 +2974,7 @@ namespace MiriTra
             nPerLine = 0;
             while (nTimeout < 200 && (!sendBuf.Contains(ETX))) // 10 second timeout
             {
-                nPerLine = sock.Receive(sendBuf, nPerLine, 128 - nPerLine, SocketFlags.None);
+                nPerLine += sock.Receive(sendBuf, nPerLine, 128 - nPerLine, SocketFlags.None);
                 System.Threading.Thread.Sleep(50);
                 nTimeout++;
             }
@@ -3010,7 +3019,7 @@ namespace MiriTra
                 System.Threading.Thread.Sleep(150);
                 while (nTimeout < 6000 && (!sendBuf.Contains(ETX)))
                 {
-                    nPerLine = sock.Receive(sendBuf, nPerLine, 128 - nPerLine, SocketFlags.None);
+                    nPerLine += sock.Receive(sendBuf, nPerLine, 128 - nPerLine, SocketFlags.None);
                     System.Threading.Thread.Sleep(5);
                     nTimeout++;
                 }
@@ -3089,6 +3098,7 @@ namespace MiriTra
                     S2MBuf[nLine++] = fileReader.ReadLine();
                 }
                 System.Array.Resize(ref S2MBuf, nLine);
+                fileReader.Close();
             }
             catch (Exception e)
             {
@@ -3149,7 +3159,7 @@ namespace MiriTra
             {
                 if (serPort.BytesToRead > 0)
                 {
-                    nPerLine = serPort.Read(recvBuf, nPerLine, 128 - nPerLine);
+                    nPerLine += serPort.Read(recvBuf, nPerLine, 128 - nPerLine);
                 }
                 System.Threading.Thread.Sleep(500);
                 nTimeout++;
@@ -3182,7 +3192,7 @@ namespace MiriTra
             {
                 if (serPort.BytesToRead > 0)
                 {
-                    nPerLine = serPort.Read(recvBuf, nPerLine, 128 - nPerLine);
+                    nPerLine += serPort.Read(recvBuf, nPerLine, 128 - nPerLine);
                 }
                 System.Threading.Thread.Sleep(5);
                 nTimeout++;
@@ -3241,7 +3251,7 @@ namespace MiriTra
                 {
                     if (serPort.BytesToRead > 0)
                     {
-                        nPerLine = serPort.Read(recvBuf, nPerLine, 128 - nPerLine);
+                        nPerLine += serPort.Read(recvBuf, nPerLine, 128 - nPerLine);
                     }
                     System.Threading.Thread.Sleep(5);
                     nTimeout++;
@@ -3288,7 +3298,7 @@ namespace MiriTra
                         Console.Error.WriteLine("\nBootloader failed on line {0} of {1}!", nLine, S2MBuf.Length);
                         Console.Error.WriteLine("\n\tRestarting download!");
                         err = FirmwareErrorCodes.UploadInterrupted;
-                        nLine = 0;
+                        nLine = -1; // the loop's increment restarts at line 0
                         //The next lines are the complete erase and flash programming descriptor calls
                         recvBuf[0] = STX;
                         recvBuf[1] = (char)'0';
@@ -3305,7 +3315,7 @@ namespace MiriTra
                         {
                             if (serPort.BytesToRead > 0)
                             {
-                                nPerLine = serPort.Read(recvBuf, nPerLine, 128 - nPerLine);
+                                nPerLine += serPort.Read(recvBuf, nPerLine, 128 - nPerLine);
                             }
                             System.Threading.Thread.Sleep(500);
                             nTimeout++;
@@ -3380,6 +3390,7 @@ namespace MiriTra
                     S2MBuf[nLine++] = fileReader.ReadLine();
                 }
                 System.Array.Resize(ref S2MBuf, nLine);
+                fileReader.Close();
             }
             catch (Exception e)
             {
@@ -3436,7 +3447,7 @@ namespace MiriTra
             {
                 if (serPort.BytesToRead > 0)
                 {
-                    nPerLine = serPort.Read(recvBuf, nPerLine, 128 - nPerLine);
+                    nPerLine += serPort.Read(recvBuf, nPerLine, 128 - nPerLine);
                 }
                 System.Threading.Thread.Sleep(5);
                 nTimeout++;

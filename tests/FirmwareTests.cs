@@ -27,7 +27,7 @@ namespace MiriTra
 
         static int files;
 
-        // The uploads leave their file open, so each record file gets a name of its own.
+        // Each record file gets a name of its own.
         static string RecordFile(params string[] lines)
         {
             string path = Path.Combine(Rig.Dir, "image" + ++files + ".s19");
@@ -104,6 +104,16 @@ namespace MiriTra
             Comms.AlteraUploadFirmwareTcp("127.0.0.1", port, file, reports.Add);
             Completed(reports);
             Assert.Equal(56, tcp.Memory.Count);
+
+            // The first frame goes unanswered: after 30 s the download restarts from line 0.
+            Bootloader quiet = new Bootloader(true);
+            int frames = 0;
+            socat = Serial(path => Link.Serial(path, "Bootloader", (i, o) => Link.Frames(i, o, f => frames++ == 0 ? null : quiet.Answer(f))));
+            reports.Clear();
+            Comms.AlteraUploadFirmware("com8", 115200, file, reports.Add);
+            Completed(reports);
+            Assert.Equal(40, quiet.Memory.Count);
+            socat.Kill();
         }
 
         [Fact]
@@ -200,6 +210,11 @@ namespace MiriTra
             Comms.FreescaleK60UploadFirmwareTcp("127.0.0.1", tcp, RecordFile(Record('3', 0x10000, Data(1)).Replace("S315", "S316")), Descriptor(), refused.Add);
             Assert.Equal(FirmwareUploadStates.UploadFailed, refused.Last().UploadState);
             Assert.Equal(FirmwareErrorCodes.UploadInterrupted, refused.Last().ErrorCode);
+
+            // A line that a later line overwrites reads back other data, and the verify fails.
+            refused.Clear();
+            Comms.FreescaleK60UploadFirmwareTcp("127.0.0.1", tcp, RecordFile(Record('3', 0x10000, Data(1)), Record('3', 0x10000, Data(2))), Descriptor(), refused.Add);
+            Assert.Equal((FirmwareUploadStates.UploadFailed, FirmwareErrorCodes.UploadInterrupted), (refused.Last().UploadState, refused.Last().ErrorCode));
         }
     }
 }
