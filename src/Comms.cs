@@ -346,8 +346,8 @@ namespace MiriTra
                 {
 
                     Console.Out.WriteLine("Opening USB");
-                    Type camType = Type.GetTypeFromCLSID(new Guid("FC471A92-E619-4E93-B933-A0ECD2FD07D5"));
-                    usbPort = (USB_DLL.usbDll)Activator.CreateInstance(camType);
+                    Type usbType = Type.GetTypeFromCLSID(new Guid("FC471A92-E619-4E93-B933-A0ECD2FD07D5"));
+                    usbPort = (USB_DLL.usbDll)Activator.CreateInstance(usbType);
                     if (usbPort.FindTheHid())
                     {
                         lastResult = CommResult.CmdGood;
@@ -1900,10 +1900,10 @@ namespace MiriTra
                         string sBuf = null;
                         if (usbPort.FindTheHid())
                         {
-                            int nChukTotal = cbSend / 64;
-                            if (cbSend > nChukTotal * 64) nChukTotal++;
+                            int nChunkTotal = cbSend / 64;
+                            if (cbSend > nChunkTotal * 64) nChunkTotal++;
                             int nByte = 0;
-                            for (int nChunk = 0; nChunk < nChukTotal; nChunk++)
+                            for (int nChunk = 0; nChunk < nChunkTotal; nChunk++)
                             {
                                 sBuf = null;
                                 for (int j = 0; j < 64; j++)
@@ -2566,12 +2566,12 @@ namespace MiriTra
         {
             string[] S2MBuf = new string[262140]; // maximum file length. See MEX file specification, Section 5.1.19
             string sLine, rData;
-            string test_UF32403 = "FFFFFFFFFFFFFFFFFFFFFFFFFFFFFFFF";
+            string erasedData = "FFFFFFFFFFFFFFFFFFFFFFFFFFFFFFFF";
             int nSLen;
             int nLine = 0;
             int nTimeout = 0;
             int nPerLine = 0;
-            int NsResend = 0;
+            int nResend = 0;
             int ckSum = 0;
             Stopwatch timer = Stopwatch.StartNew();
             long time;
@@ -2595,7 +2595,7 @@ namespace MiriTra
                         rData = sLine;
                         rData = rData.Remove(0, 10);
                         rData = rData.Remove(32, 2);
-                        if (rData != test_UF32403)
+                        if (rData != erasedData)
                         {
                             S2MBuf[nLine++] = sLine;
                         }
@@ -2702,13 +2702,13 @@ namespace MiriTra
 
                 if (time >= 30000) //Timeout
                 {
-                    if (NsResend < 5)
+                    if (nResend < 5)
                     {
                         Console.Error.WriteLine("\nBootloader failed on line {0} of {1}!", nLine, S2MBuf.Length);
                         Console.Error.WriteLine("\n\tRestarting download!");
                         err = FirmwareErrorCodes.UploadInterrupted;
                         nLine = -1; // the loop's increment restarts at line 0
-                        NsResend++;
+                        nResend++;
                     }
                     else
                     {
@@ -2723,7 +2723,7 @@ namespace MiriTra
                 else
                 {
                     err = FirmwareErrorCodes.NoError;
-                    NsResend = 0;
+                    nResend = 0;
                 }
                 timer.Stop();
                 time = timer.ElapsedMilliseconds;
@@ -3061,8 +3061,8 @@ namespace MiriTra
                 if (fn_Status != null)
                     fn_Status.Invoke(new FirmwareStatusReport(percentage, leftover, uploadState, err, null));
                 int minutes = leftover / 60;
-                int sesconds = leftover % 60;
-                string timeString = minutes.ToString("0#") + "m " + sesconds.ToString("0#") + "s";
+                int seconds = leftover % 60;
+                string timeString = minutes.ToString("0#") + "m " + seconds.ToString("0#") + "s";
                 nTimeout = 0;
                 Console.Write("\rProgramming: {0}%", percentage);
                 Console.Write(" Estimated time remaining: " + timeString + "      ");
@@ -3354,8 +3354,8 @@ namespace MiriTra
                     fn_Status.Invoke(new FirmwareStatusReport(percentage, leftover, uploadState, err, bootloader_rev));
 
                 int minutes = leftover / 60;
-                int sesconds = leftover % 60;
-                string timeString = minutes.ToString("0#") + "m " + sesconds.ToString("0#") + "s";
+                int seconds = leftover % 60;
+                string timeString = minutes.ToString("0#") + "m " + seconds.ToString("0#") + "s";
                 nTimeout = 0;
 
                 Console.Write("\rProgramming: {0}%", percentage);
@@ -3536,8 +3536,8 @@ namespace MiriTra
                     fn_Status.Invoke(new FirmwareStatusReport(percentage, leftover, uploadState, err, null));
 
                 int minutes = leftover / 60;
-                int sesconds = leftover % 60;
-                string timeString = minutes.ToString("0#") + "m " + sesconds.ToString("0#") + "s";
+                int seconds = leftover % 60;
+                string timeString = minutes.ToString("0#") + "m " + seconds.ToString("0#") + "s";
                 nTimeout = 0;
                 Console.Write("\rProgramming: {0}%", percentage);
                 Console.Write(" Estimated time remaining: " + timeString + "      ");
