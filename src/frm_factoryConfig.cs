@@ -5,7 +5,7 @@
  * a display value and enables the matching controls. The constructor then enables a control for
  * each argument SetFactoryConfig accepts. SaveFactoryConfigs multiplies the control values back
  * into integers, sends them, and shows the last sent and received bytes through ParseByteBuffer.
- * The power-limit controls depend on isPowerLimitCpabable, pwrLimitEnableVal and the checkbox
+ * The power-limit controls depend on isPowerLimitCapable, pwrLimitEnableVal and the checkbox
  * handler, while the Load handler puts up a password prompt that closes the form on failure.
  */
 using System;
@@ -103,12 +103,12 @@ namespace MiriTra
 		/// Last power-limit-enable value taken from a read; set only when at least 20 readings
 		/// arrive, and used by the pwrLimit case of the read to load or zero num_pwrLimit.
 		/// </summary>
-		private ushort pwrLimitEnableVal = 0;   // Flag to ckeck success read back for enable/disable
+		private ushort pwrLimitEnableVal = 0;   // Flag to check success read back for enable/disable
 		/// <summary>
 		/// Set to 1 by a read that returns at least 20 readings and never set back to 0 in this
 		/// form; the constructor checks it before enabling any power-limit control.
 		/// </summary>
-		private ushort isPowerLimitCpabable = 0;  // To check if unit is capable of having power limit enable/disable
+		private ushort isPowerLimitCapable = 0;  // To check if unit is capable of having power limit enable/disable
 
 		private System.Windows.Forms.NumericUpDown num_pwrLimit;
 		private System.Windows.Forms.Label lbl_pwrLimit;
@@ -139,7 +139,7 @@ namespace MiriTra
 
 				// configure gui components based on factory config command
 				Command cmd = Config.commands["SetFactoryConfig"];
-				// ReadFactoryConfigs has already run, so isPowerLimitCpabable and the checkbox
+				// ReadFactoryConfigs has already run, so isPowerLimitCapable and the checkbox
 				// already reflect the unit. Each argument name SetFactoryConfig accepts switches
 				// on its label, input and group box; fields the command lacks stay greyed out, and
 				// names without a case are ignored.
@@ -248,7 +248,7 @@ namespace MiriTra
 						case "pwrLimit":
 							// The power-limit field follows the checkbox only when the read found
 							// the unit capable; otherwise its controls are left as they are.
-							if(isPowerLimitCpabable == 1) {
+							if(isPowerLimitCapable == 1) {
 								if(this.checkBox_powerLimitEnable.Checked == true) {
 									this.lbl_pwrLimit.Enabled = true;
 									this.num_pwrLimit.Enabled = true;
@@ -262,7 +262,7 @@ namespace MiriTra
 						case "pwrLimitEnable":
 							// Without capability the checkbox stays disabled, as the read leaves
 							// it when fewer than 20 readings arrive.
-							if(isPowerLimitCpabable == 1) {
+							if(isPowerLimitCapable == 1) {
 								this.checkBox_powerLimitEnable.Enabled = true;
 								gb_unitLimits.Enabled = true;
 							}
@@ -646,7 +646,7 @@ namespace MiriTra
 						case "pwrLimitEnable":							
 							// Fewer than 20 readings means the reply carries no power-limit
 							// fields. The checkbox is cleared and disabled, and
-							// isPowerLimitCpabable keeps its previous value.
+							// isPowerLimitCapable keeps its previous value.
 							if(rdgs.Count < 20) {
 								this.checkBox_powerLimitEnable.Checked = false;
 								this.checkBox_powerLimitEnable.Enabled = false;
@@ -665,7 +665,7 @@ namespace MiriTra
 								this.gb_unitLimits.Enabled = true;
 								// Marks the unit capable for the constructor's argument scan,
 								// which runs after this read.
-								isPowerLimitCpabable = 1;
+								isPowerLimitCapable = 1;
 							}															
 							break;
 
