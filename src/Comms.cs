@@ -1900,19 +1900,18 @@ namespace MiriTra
                         string sBuf = null;
                         if (usbPort.FindTheHid())
                         {
-                            int nChunkTotal = cbSend / 64;
-                            if (cbSend > nChunkTotal * 64) nChunkTotal++;
+                            int nChunkTotal = cbSend / usbconst.rpt_size;
+                            if (cbSend > nChunkTotal * usbconst.rpt_size) nChunkTotal++;
                             int nByte = 0;
                             for (int nChunk = 0; nChunk < nChunkTotal; nChunk++)
                             {
                                 sBuf = null;
-                                for (int j = 0; j < 64; j++)
+                                for (int j = 0; j < usbconst.rpt_size; j++)
                                 {
                                     sBuf += Convert.ToChar(sendBuf[nByte++]);
                                     if (nByte == cbSend) break;
                                 }
-                                string sChck = sBuf;
-                                usbPort.WriteReport(ref sChck);
+                                usbPort.WriteReport(ref sBuf);
                             }
                             sendBuf.CopyTo(lastSentBuf, 0);
                             OnPacketSent(ref sendBuf, lastResult, commState);
