@@ -614,7 +614,6 @@ namespace MiriTra
                 {
                     if (SendCommand(Config.commands["GetKVSet"], new string[0]) == CommResult.CmdGood)
                     {
-                        char[] check = ((string)ReceivedData[0]).ToCharArray();
                         return double.Parse((string)ReceivedData[0]) * Config.kvScaling;
                     }
                 }
@@ -1147,10 +1146,10 @@ namespace MiriTra
         public static byte[] IP(byte first, byte second, byte third, byte fourth)
         {
             byte[] result = new byte[4];
-            result[0] = (byte)first;
-            result[1] = (byte)second;
-            result[2] = (byte)third;
-            result[3] = (byte)fourth;
+            result[0] = first;
+            result[1] = second;
+            result[2] = third;
+            result[3] = fourth;
             return result;
         }
 
@@ -1224,11 +1223,11 @@ namespace MiriTra
                         break;
 
                     case Config.CmdParts.CmdCarriageReturn:
-                        buf[nPos++] = (byte)0x0D;
+                        buf[nPos++] = 0x0D;
                         break;
 
                     case Config.CmdParts.CmdNewline:
-                        buf[nPos++] = (byte)0x0A;
+                        buf[nPos++] = 0x0A;
                         break;
 
                 }
@@ -2031,10 +2030,8 @@ namespace MiriTra
             byte STX = 0x02;
             byte ETX = 0x03;
             sendBuf[nPos++] = STX;
-            char c;
-            foreach (char x in cmd.ToCharArray())
+            foreach (char c in cmd.ToCharArray())
             {
-                c = (char)x;
                 sendBuf[nPos++] = (byte)c;
                 ckSum += c;
             }
@@ -2095,10 +2092,8 @@ namespace MiriTra
             byte STX = 0x02;
             byte ETX = 0x03;
             sendBuf[nPos++] = STX;
-            char c;
-            foreach (char x in cmd.ToCharArray())
+            foreach (char c in cmd.ToCharArray())
             {
-                c = (char)x;
                 sendBuf[nPos++] = (byte)c;
                 ckSum += c;
             }
@@ -2833,10 +2828,8 @@ namespace MiriTra
                 sendBuf[2] = (byte)'2';
                 sendBuf[3] = (byte)',';
                 nPerLine = 4;
-                char c;
-                foreach (char cc in sLine.ToCharArray())
+                foreach (char c in sLine.ToCharArray())
                 {
-                    c = (char)cc;
                     sendBuf[nPerLine++] = (byte)c;
                 }
                 sendBuf[sLine.Length + 4] = (byte)',';
@@ -2993,7 +2986,6 @@ namespace MiriTra
             nTimeout = 0;
             nPerLine = 0;
             nLine = 1;
-            char c;
             foreach (string sLine in S2MBuf)
             {
                 uploadState = FirmwareUploadStates.UploadingFile;
@@ -3005,9 +2997,8 @@ namespace MiriTra
                 sendBuf[3] = (byte)'2';
                 sendBuf[4] = (byte)',';
                 nPerLine = 5;
-                foreach (char cc in sLine.ToCharArray())
+                foreach (char c in sLine.ToCharArray())
                 {
-                    c = (char)cc;
                     sendBuf[nPerLine++] = (byte)c;
                 }
                 sendBuf[sLine.Length + 5] = (byte)',';
@@ -3146,9 +3137,9 @@ namespace MiriTra
             char WAITING = (char)0x00;
             char[] recvBuf = new char[256];
             recvBuf[0] = STX;
-            recvBuf[1] = (char)'9';
-            recvBuf[2] = (char)'1';
-            recvBuf[3] = (char)',';
+            recvBuf[1] = '9';
+            recvBuf[2] = '1';
+            recvBuf[3] = ',';
             recvBuf[4] = 'j';
             recvBuf[5] = ETX;
             serPort.Write(recvBuf, 0, 6);
@@ -3176,9 +3167,9 @@ namespace MiriTra
 
             // request firmware rev
             recvBuf[0] = STX;
-            recvBuf[1] = (char)'2';
-            recvBuf[2] = (char)'3';
-            recvBuf[3] = (char)',';
+            recvBuf[1] = '2';
+            recvBuf[2] = '3';
+            recvBuf[3] = ',';
             recvBuf[4] = 'o';
             recvBuf[5] = ETX;
             serPort.Write(recvBuf, 0, 6);
@@ -3229,21 +3220,19 @@ namespace MiriTra
             nLine = 0;
             while (nLine < S2MBuf.Length)
             {
-                char[] toSend = new char[256];
                 string sLine = S2MBuf[nLine];
                 uploadState = FirmwareUploadStates.UploadingFile;
                 Array.Clear(recvBuf, 0, recvBuf.Length);
                 // wrap the command into a frame
                 recvBuf[0] = STX;
-                recvBuf[1] = (char)'0';
-                recvBuf[2] = (char)'9';
-                recvBuf[3] = (char)'2';
-                recvBuf[4] = (char)',';
+                recvBuf[1] = '0';
+                recvBuf[2] = '9';
+                recvBuf[3] = '2';
+                recvBuf[4] = ',';
                 Array.Copy(sLine.ToCharArray(), 0, recvBuf, 5, sLine.Length);
-                recvBuf[sLine.Length + 5] = (char)',';
+                recvBuf[sLine.Length + 5] = ',';
                 recvBuf[sLine.Length + 6] = ETX;
                 serPort.Write(recvBuf, 0, sLine.Length + 7);
-                Array.Copy(recvBuf, toSend, recvBuf.Length);
                 Array.Clear(recvBuf, 0, recvBuf.Length);
                 nPerLine = 0;
                 while (nTimeout < 6000 && (!recvBuf.Contains(ETX)))
@@ -3300,10 +3289,10 @@ namespace MiriTra
                         nLine = -1; // the loop's increment restarts at line 0
                         //The next lines are the complete erase and flash programming descriptor calls
                         recvBuf[0] = STX;
-                        recvBuf[1] = (char)'0';
-                        recvBuf[2] = (char)'9';
-                        recvBuf[3] = (char)'1';
-                        recvBuf[4] = (char)',';
+                        recvBuf[1] = '0';
+                        recvBuf[2] = '9';
+                        recvBuf[3] = '1';
+                        recvBuf[4] = ',';
                         recvBuf[5] = 'j';
                         recvBuf[6] = ETX;
                         serPort.Write(recvBuf, 0, 7);
@@ -3684,10 +3673,10 @@ namespace MiriTra
 
             nTimeout = 0;
             recvBuf[0] = STX;
-            recvBuf[1] = (char)'9';
-            recvBuf[2] = (char)'6';
-            recvBuf[3] = (char)',';
-            recvBuf[4] = (char)',';
+            recvBuf[1] = '9';
+            recvBuf[2] = '6';
+            recvBuf[3] = ',';
+            recvBuf[4] = ',';
             int ckSum = 0;
             for (int i = 1; i < 5; i++)
             {
@@ -3769,11 +3758,11 @@ namespace MiriTra
 
             nTimeout = 0;
             recvBuf[0] = STX;
-            recvBuf[1] = (char)'9';
-            recvBuf[2] = (char)'7';
-            recvBuf[3] = (char)',';
+            recvBuf[1] = '9';
+            recvBuf[2] = '7';
+            recvBuf[3] = ',';
             recvBuf[4] = (char)cbx_item;
-            recvBuf[5] = (char)',';
+            recvBuf[5] = ',';
             int ckSum = 0;
             for (int i = 1; i < 6; i++)
             {
